@@ -13,7 +13,6 @@ using PcapDotNet.Packets.Ethernet;
 using PcapDotNet.Packets.IpV4;
 using PcapDotNet.Packets.IpV6;
 using PcapDotNet.Packets.Transport;
-using PcapDotNet.Packets.Icmp;
 
 namespace killabit
 {

@@ -1,0 +1,246 @@
+// Stands in for Pcap.Net's PcapDotNet.Packets: only the members that killabit calls.
+// A frame's bytes are read by PacketDotNet.
+using System;
+using System.Net;
+using System.Net.NetworkInformation;
+
+using PcapDotNet.Packets.Ethernet;
+
+namespace PcapDotNet.Packets
+{
+    public class Packet
+    {
+        private readonly byte[] data;
+
+        public Packet(byte[] data)
+        {
+            this.data = data;
+        }
+
+        public int Length
+        {
+            get { return data.Length; }
+        }
+
+        public EthernetDatagram Ethernet
+        {
+            get { return new EthernetDatagram(new PacketDotNet.EthernetPacket(new PacketDotNet.Utils.ByteArraySegment(data))); }
+        }
+    }
+
+    // an IP datagram of either version, with its TCP or UDP payload where it has one
+    public abstract class IpDatagram
+    {
+        private readonly PacketDotNet.IPPacket packet;
+
+        protected IpDatagram(PacketDotNet.IPPacket packet)
+        {
+            this.packet = packet;
+        }
+
+        public Transport.TcpDatagram Tcp
+        {
+            get
+            {
+                PacketDotNet.TcpPacket tcp = packet.PayloadPacket as PacketDotNet.TcpPacket;
+                return tcp == null ? null : new Transport.TcpDatagram(tcp.SourcePort, tcp.DestinationPort);
+            }
+        }
+
+        public Transport.UdpDatagram Udp
+        {
+            get
+            {
+                PacketDotNet.UdpPacket udp = packet.PayloadPacket as PacketDotNet.UdpPacket;
+                return udp == null ? null : new Transport.UdpDatagram(udp.SourcePort, udp.DestinationPort);
+            }
+        }
+    }
+}
+
+namespace PcapDotNet.Packets.Ethernet
+{
+    public enum EthernetType
+    {
+        IpV4 = 0x0800,
+        IpV6 = 0x86DD
+    }
+
+    public class MacAddress
+    {
+        private readonly PhysicalAddress address;
+
+        public MacAddress(PhysicalAddress address)
+        {
+            this.address = address;
+        }
+
+        // six colon-separated hex bytes, such as 02:FC:00:00:00:01
+        public override String ToString()
+        {
+            return String.Join(":", Array.ConvertAll(address.GetAddressBytes(), b => b.ToString("X2")));
+        }
+    }
+
+    public class EthernetDatagram
+    {
+        private readonly PacketDotNet.EthernetPacket packet;
+
+        public EthernetDatagram(PacketDotNet.EthernetPacket packet)
+        {
+            this.packet = packet;
+        }
+
+        public MacAddress Source
+        {
+            get { return new MacAddress(packet.SourceHardwareAddress); }
+        }
+
+        public MacAddress Destination
+        {
+            get { return new MacAddress(packet.DestinationHardwareAddress); }
+        }
+
+        public EthernetType EtherType
+        {
+            get { return (EthernetType)packet.Type; }
+        }
+
+        public IpV4.IpV4Datagram IpV4
+        {
+            get
+            {
+                PacketDotNet.IPv4Packet ip = packet.PayloadPacket as PacketDotNet.IPv4Packet;
+                return ip == null ? null : new IpV4.IpV4Datagram(ip);
+            }
+        }
+
+        public IpV6.IpV6Datagram IpV6
+        {
+            get
+            {
+                PacketDotNet.IPv6Packet ip = packet.PayloadPacket as PacketDotNet.IPv6Packet;
+                return ip == null ? null : new IpV6.IpV6Datagram(ip);
+            }
+        }
+
+        public IpDatagram Ip
+        {
+            get { return EtherType == EthernetType.IpV4 ? (IpDatagram)IpV4 : IpV6; }
+        }
+    }
+}
+
+namespace PcapDotNet.Packets.IpV4
+{
+    public enum IpV4Protocol
+    {
+        Tcp = 6,
+        Udp = 17
+    }
+
+    public class IpV4Address
+    {
+        private readonly IPAddress address;
+
+        public IpV4Address(IPAddress address)
+        {
+            this.address = address;
+        }
+
+        public override String ToString()
+        {
+            return address.ToString();
+        }
+    }
+
+    public class IpV4Datagram : IpDatagram
+    {
+        private readonly PacketDotNet.IPv4Packet packet;
+
+        public IpV4Datagram(PacketDotNet.IPv4Packet packet) : base(packet)
+        {
+            this.packet = packet;
+        }
+
+        public IpV4Address Source
+        {
+            get { return new IpV4Address(packet.SourceAddress); }
+        }
+
+        public IpV4Address Destination
+        {
+            get { return new IpV4Address(packet.DestinationAddress); }
+        }
+
+        public IpV4Protocol Protocol
+        {
+            get { return (IpV4Protocol)packet.Protocol; }
+        }
+    }
+}
+
+namespace PcapDotNet.Packets.IpV6
+{
+    public class IpV6Address
+    {
+        private readonly IPAddress address;
+
+        public IpV6Address(IPAddress address)
+        {
+            this.address = address;
+        }
+
+        public override String ToString()
+        {
+            return address.ToString();
+        }
+    }
+
+    public class IpV6Datagram : IpDatagram
+    {
+        private readonly PacketDotNet.IPv6Packet packet;
+
+        public IpV6Datagram(PacketDotNet.IPv6Packet packet) : base(packet)
+        {
+            this.packet = packet;
+        }
+
+        public IpV6Address Source
+        {
+            get { return new IpV6Address(packet.SourceAddress); }
+        }
+
+        public IpV6Address CurrentDestination
+        {
+            get { return new IpV6Address(packet.DestinationAddress); }
+        }
+    }
+}
+
+namespace PcapDotNet.Packets.Transport
+{
+    public class TcpDatagram
+    {
+        public TcpDatagram(ushort sourcePort, ushort destinationPort)
+        {
+            SourcePort = sourcePort;
+            DestinationPort = destinationPort;
+        }
+
+        public ushort SourcePort { get; private set; }
+        public ushort DestinationPort { get; private set; }
+    }
+
+    public class UdpDatagram
+    {
+        public UdpDatagram(ushort sourcePort, ushort destinationPort)
+        {
+            SourcePort = sourcePort;
+            DestinationPort = destinationPort;
+        }
+
+        public ushort SourcePort { get; private set; }
+        public ushort DestinationPort { get; private set; }
+    }
+}
