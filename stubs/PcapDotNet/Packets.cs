@@ -10,28 +10,20 @@ namespace PcapDotNet.Packets
 {
     public class Packet
     {
-        private readonly byte[] data;
-
         public Packet(byte[] data)
         {
-            this.data = data;
+            Length = data.Length;
+            Ethernet = new EthernetDatagram(new PacketDotNet.EthernetPacket(new PacketDotNet.Utils.ByteArraySegment(data)));
         }
 
-        public int Length
-        {
-            get { return data.Length; }
-        }
-
-        public EthernetDatagram Ethernet
-        {
-            get { return new EthernetDatagram(new PacketDotNet.EthernetPacket(new PacketDotNet.Utils.ByteArraySegment(data))); }
-        }
+        public int Length { get; private set; }
+        public EthernetDatagram Ethernet { get; private set; }
     }
 
     // an IP datagram of either version, with its TCP or UDP payload where it has one
     public abstract class IpDatagram
     {
-        private readonly PacketDotNet.IPPacket packet;
+        protected readonly PacketDotNet.IPPacket packet;
 
         protected IpDatagram(PacketDotNet.IPPacket packet)
         {
@@ -43,7 +35,7 @@ namespace PcapDotNet.Packets
             get
             {
                 PacketDotNet.TcpPacket tcp = packet.PayloadPacket as PacketDotNet.TcpPacket;
-                return tcp == null ? null : new Transport.TcpDatagram(tcp.SourcePort, tcp.DestinationPort);
+                return tcp == null ? null : new Transport.TcpDatagram(tcp);
             }
         }
 
@@ -52,7 +44,7 @@ namespace PcapDotNet.Packets
             get
             {
                 PacketDotNet.UdpPacket udp = packet.PayloadPacket as PacketDotNet.UdpPacket;
-                return udp == null ? null : new Transport.UdpDatagram(udp.SourcePort, udp.DestinationPort);
+                return udp == null ? null : new Transport.UdpDatagram(udp);
             }
         }
     }
@@ -156,11 +148,8 @@ namespace PcapDotNet.Packets.IpV4
 
     public class IpV4Datagram : IpDatagram
     {
-        private readonly PacketDotNet.IPv4Packet packet;
-
         public IpV4Datagram(PacketDotNet.IPv4Packet packet) : base(packet)
         {
-            this.packet = packet;
         }
 
         public IpV4Address Source
@@ -199,11 +188,8 @@ namespace PcapDotNet.Packets.IpV6
 
     public class IpV6Datagram : IpDatagram
     {
-        private readonly PacketDotNet.IPv6Packet packet;
-
         public IpV6Datagram(PacketDotNet.IPv6Packet packet) : base(packet)
         {
-            this.packet = packet;
         }
 
         public IpV6Address Source
@@ -220,27 +206,29 @@ namespace PcapDotNet.Packets.IpV6
 
 namespace PcapDotNet.Packets.Transport
 {
-    public class TcpDatagram
+    public abstract class TransportDatagram
     {
-        public TcpDatagram(ushort sourcePort, ushort destinationPort)
+        protected TransportDatagram(PacketDotNet.TransportPacket packet)
         {
-            SourcePort = sourcePort;
-            DestinationPort = destinationPort;
+            SourcePort = packet.SourcePort;
+            DestinationPort = packet.DestinationPort;
         }
 
         public ushort SourcePort { get; private set; }
         public ushort DestinationPort { get; private set; }
     }
 
-    public class UdpDatagram
+    public class TcpDatagram : TransportDatagram
     {
-        public UdpDatagram(ushort sourcePort, ushort destinationPort)
+        public TcpDatagram(PacketDotNet.TcpPacket packet) : base(packet)
         {
-            SourcePort = sourcePort;
-            DestinationPort = destinationPort;
         }
+    }
 
-        public ushort SourcePort { get; private set; }
-        public ushort DestinationPort { get; private set; }
+    public class UdpDatagram : TransportDatagram
+    {
+        public UdpDatagram(PacketDotNet.UdpPacket packet) : base(packet)
+        {
+        }
     }
 }
