@@ -335,7 +335,7 @@ namespace killabit
 
                 direction = " -> ";
 
-                if ((combine_directions) && (String.Compare(src_addr, dst_addr)) == 1)
+                if ((combine_directions) && (String.Compare(src_addr + ":" + src_port, dst_addr + ":" + dst_port)) == 1)
                 {
                     // swap src and dst
                     String swap = dst_addr;

@@ -133,6 +133,16 @@ namespace killabit.Tests
         }
 
         [Fact]
+        public void Combine_Layer4OnOneAddressAddsBothDirectionsToOneRow()
+        {
+            SetLayer(4);
+            Program.combine_directions = true;
+            Handle(IpV4(1, 1, 17, Udp(53, 4000)), IpV4(1, 1, 17, Udp(4000, 53)));
+
+            Assert.Equal(new[] { "UDPv4 10.0.0.1:4000 <-> 10.0.0.1:53" }, Program.traffic.Keys);
+        }
+
+        [Fact]
         public void Report_ListsPairsBiggestFirstInWholePercentThenWaits()
         {
             SetLayer(3);

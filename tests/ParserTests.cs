@@ -32,6 +32,7 @@ namespace killabit.Tests
             Assert.False(p.Flag("help"));
             Assert.Equal("2", p.FlagValue("top"));
             Assert.Equal("3", p.FlagValue("w"));
+            Assert.Equal("8", Parse("-ct8").FlagValue("top"));
         }
 
         [Fact]
@@ -52,6 +53,25 @@ namespace killabit.Tests
             Assert.True(p.Flag("c"));
             Assert.False(p.Flag("layer4"));
             Assert.Equal(" -4 x", p.unhandled_args);
+        }
+
+        [Fact]
+        public void LoneDashEmptyWordAndValueMissingAtTheEnd_ParseWithoutThrowing()
+        {
+            Parser p = Parse("-", "", "-c", "-t");
+
+            Assert.True(p.Flag("c"));
+            Assert.True(p.Flag("top"));
+            Assert.Equal("", p.FlagValue("top"));
+            Assert.Equal(" - ", p.unhandled_args);
+        }
+
+        [Fact]
+        public void LongNameWithDash_IsCaught()
+        {
+            Parser p = new Parser(new List<CommandParserOption>() { new CommandParserOption('d', "dry-run", "only show what would be done", null) }, new[] { "--dry-run" });
+
+            Assert.True(p.Flag("dry-run"));
         }
 
         [Fact]

@@ -155,20 +155,19 @@ namespace CommandLineParser
                     // banzai!  dump the rest of EVERYTHING into the remaining args pile
                     tmpargs.Add(arg);
                 }
-                else if (arg[0] == '-' && arg[1] != '-')
+                else if (arg.Length > 1 && arg[0] == '-' && arg[1] != '-')
                 {
                     // flags, like "-lisa"
                     for (int i = 1; i < arg.Length; i ++)
                     {
-                        if (i == 1)
-                            if (requiresArg(PossibleArgs, arg[i].ToString()))
-                            {
-                                tmpargs.Add("-" + arg[i]);
-                                if (arg.Length > 2)
-                                    tmpargs.Add(arg.Substring(2, arg.Length - 2));   // we'll just have that take the balance of the rest of the arg, regardless of whether more args are required or not
-                                i = arg.Length;    // and terminate the for loop
-                                continue;          // so we never get to the next section.  obviously this is a super-rough cut just for this project
-                            }
+                        if (requiresArg(PossibleArgs, arg[i].ToString()))
+                        {
+                            tmpargs.Add("-" + arg[i]);
+                            if (arg.Length > i + 1)
+                                tmpargs.Add(arg.Substring(i + 1));   // we'll just have that take the balance of the rest of the arg, regardless of whether more args are required or not
+                            i = arg.Length;    // and terminate the for loop
+                            continue;          // so we never get to the next section.  obviously this is a super-rough cut just for this project
+                        }
 
                         if (hasFlag(PossibleArgs, arg[i].ToString()))
                         {
@@ -193,7 +192,7 @@ namespace CommandLineParser
                         Console.WriteLine("Warning: Possible input error: arg {0} not found in argument dictionary", arg);
                     }
                 }
-                else if (arg[0] == '/' && arg.Length > 1)
+                else if (arg.Length > 1 && arg[0] == '/')
                 {
                     // so many args, so little time.
                     if (arg.Length == 2)
@@ -242,12 +241,12 @@ namespace CommandLineParser
                     continue;
                 }
 
-                else if (((tmpargs[i].Length > 0) && (tmpargs[i].Substring(0, 1) == "-")) ||
+                else if (((tmpargs[i].Length > 1) && (tmpargs[i].Substring(0, 1) == "-")) ||
                         ((tmpargs[i].Length > 1) && (tmpargs[i].Substring(0, 2) == "--")))
                 {
                     for (int j = 0; j < pArgs.Count(); j++)
                     {
-                        if (pArgs[j].Catches(tmpargs[i].Replace("-", "")))
+                        if (pArgs[j].Catches(tmpargs[i].TrimStart('-')))
                         {
                             pArgs[j].isArgPresent = true;
 
@@ -255,7 +254,7 @@ namespace CommandLineParser
                             {
                                 // eat as many 'words' 1 at a time until we're out of words or we have enough values
 
-                                for (int k = 0; k < pArgs[j].numWords; k++)
+                                for (int k = 0; k < pArgs[j].numWords && i + k + 1 < tmpargs.Count(); k++)
                                 {
                                     // take the next word, ie. tmpargs[i+k+1]
                                     pArgs[j].ArgValue += tmpargs[i + k + 1];
