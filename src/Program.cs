@@ -310,7 +310,7 @@ namespace killabit
                     src_addr = source.ToString();
                     dst_addr = packet.Ethernet.IpV6.CurrentDestination.ToString();
 
-                    if (packet.Ethernet.Ip.Tcp != null)
+                    if (packet.Ethernet.IpV6.NextHeader == IpV4Protocol.Tcp && packet.Ethernet.Ip.Tcp != null)
                     {
                         src_port = packet.Ethernet.IpV6.Tcp.SourcePort;
                         dst_port = packet.Ethernet.IpV6.Tcp.DestinationPort;
@@ -318,7 +318,7 @@ namespace killabit
                         version = "TCPv6";
                     }
                                                                
-                    if (packet.Ethernet.Ip.Udp != null)
+                    if (packet.Ethernet.IpV6.NextHeader == IpV4Protocol.Udp && packet.Ethernet.Ip.Udp != null)
                     {
                         src_port = packet.Ethernet.IpV6.Udp.SourcePort;
                         dst_port = packet.Ethernet.IpV6.Udp.DestinationPort;

@@ -109,7 +109,7 @@ namespace killabit.Tests
         {
             SetLayer(4);
             Handle(IpV4(1, 2, 6, Tcp(4000, 80)), IpV4(1, 2, 17, Udp(4001, 53)), IpV4(1, 2, 1, new byte[8]),
-                   IpV6(1, 2, 6, Tcp(4002, 443)), IpV6(1, 2, 17, Udp(4003, 123)));
+                   IpV6(1, 2, 6, Tcp(4002, 443)), IpV6(1, 2, 17, Udp(4003, 123)), IpV6(1, 2, 58, new byte[8]));
 
             Assert.Equal(new[] { "TCPv4 10.0.0.1:4000 -> 10.0.0.2:80", "UDPv4 10.0.0.1:4001 -> 10.0.0.2:53",
                                  "TCPv6 ::1:4002 -> ::2:443", "UDPv6 ::1:4003 -> ::2:123" }, Program.traffic.Keys);

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 
 using PcapDotNet.Packets.Ethernet;
+using PcapDotNet.Packets.IpV4;
 
 namespace PcapDotNet.Packets
 {
@@ -200,6 +201,11 @@ namespace PcapDotNet.Packets.IpV6
         public IpV6Address CurrentDestination
         {
             get { return new IpV6Address(packet.DestinationAddress); }
+        }
+
+        public IpV4Protocol NextHeader
+        {
+            get { return (IpV4Protocol)packet.Protocol; }
         }
     }
 }
