@@ -139,7 +139,7 @@ namespace CommandLineParser
             // reformat the args so that everything is a bit simpler to parse
             List<String> tmpargs = new List<string>();
             
-            bool haveDochaveDoch = false;
+            bool haveDoubleDash = false;
 
             // reformat short args
             // "-lf6" becomes ["-l","-f", "6"]
@@ -148,9 +148,9 @@ namespace CommandLineParser
             foreach (String arg in args)
             {
                 if (arg == "--")
-                    haveDochaveDoch = true;
+                    haveDoubleDash = true;
 
-                if (haveDochaveDoch == true)
+                if (haveDoubleDash == true)
                 {
                     // banzai!  dump the rest of EVERYTHING into the remaining args pile
                     tmpargs.Add(arg);
@@ -228,13 +228,13 @@ namespace CommandLineParser
 
             // now the args are more user-friendly
 
-            haveDochaveDoch = false;
+            haveDoubleDash = false;
 
             for (int i = 0; i < tmpargs.Count(); i++)
             {
                 if (tmpargs[i] == "--")
-                    haveDochaveDoch = true;
-                else if (haveDochaveDoch == true)
+                    haveDoubleDash = true;
+                else if (haveDoubleDash == true)
                 {
                     // banzai!  dump the rest of EVERYTHING into unhandled_args
                     unhandled_args += " " + tmpargs[i];
