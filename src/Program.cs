@@ -168,8 +168,7 @@ namespace killabit
             if (by_layer2)
             {
                 //This syntax will access the MAC header of the packet
-                MacAddress source = packet.Ethernet.Source;
-                String src_addr = source.ToString();
+                String src_addr = packet.Ethernet.Source.ToString();
                 String dst_addr = packet.Ethernet.Destination.ToString();
                 String direction = " -> ";
 
@@ -197,8 +196,7 @@ namespace killabit
                 //This syntax will access the IP header of the packet
                 if (packet.Ethernet.EtherType == EthernetType.IpV4)
                 {
-                    IpV4Address source = packet.Ethernet.IpV4.Source;
-                    String src_addr = source.ToString();
+                    String src_addr = packet.Ethernet.IpV4.Source.ToString();
                     String dst_addr = packet.Ethernet.IpV4.Destination.ToString();
                     String direction = " -> ";
 
@@ -221,11 +219,8 @@ namespace killabit
 
                 if (packet.Ethernet.EtherType == EthernetType.IpV6)
                 {
-                    IpV6Address src = packet.Ethernet.IpV6.Source;
-                    String src_addr = src.ToString();
-
-                    IpV6Address dst = packet.Ethernet.IpV6.CurrentDestination;
-                    String dst_addr = dst.ToString();
+                    String src_addr = packet.Ethernet.IpV6.Source.ToString();
+                    String dst_addr = packet.Ethernet.IpV6.CurrentDestination.ToString();
 
                     String direction = " -> ";
 
@@ -263,7 +258,6 @@ namespace killabit
                 String src_addr = "";
                 String dst_addr = "";
 
-                String protocol = "";
                 String option = "";
 
                 String version = "UNKNOWN";
@@ -271,8 +265,7 @@ namespace killabit
                 //This syntax will access the IP header of the packet
                 if (packet.Ethernet.EtherType == EthernetType.IpV4)
                 {
-                    IpV4Address source = packet.Ethernet.IpV4.Source;
-                    src_addr = source.ToString();
+                    src_addr = packet.Ethernet.IpV4.Source.ToString();
                     dst_addr = packet.Ethernet.IpV4.Destination.ToString();
 
 
@@ -295,8 +288,7 @@ namespace killabit
                             dst_port = packet.Ethernet.IpV4.Udp.DestinationPort;
                         }
 
-                        IpV4Address sourceip = packet.Ethernet.IpV4.Source;
-                        src_addr = sourceip.ToString();
+                        src_addr = packet.Ethernet.IpV4.Source.ToString();
                         dst_addr = packet.Ethernet.IpV4.Destination.ToString();
 
                         version = "UDPv4";
@@ -306,8 +298,7 @@ namespace killabit
 
                 if (packet.Ethernet.EtherType == EthernetType.IpV6)
                 {
-                    IpV6Address source = packet.Ethernet.IpV6.Source;
-                    src_addr = source.ToString();
+                    src_addr = packet.Ethernet.IpV6.Source.ToString();
                     dst_addr = packet.Ethernet.IpV6.CurrentDestination.ToString();
 
                     if (packet.Ethernet.IpV6.NextHeader == IpV4Protocol.Tcp && packet.Ethernet.Ip.Tcp != null)
@@ -409,8 +400,7 @@ namespace killabit
 
                     if (firstrun)
                     {
-                        UInt64 tmp = e.Value;
-                        len = tmp.ToString().Length;
+                        len = e.Value.ToString().Length;
                         if (len < 5)
                             len = 5;
                         firstrun = false;
