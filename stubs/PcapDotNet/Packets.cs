@@ -132,35 +132,20 @@ namespace PcapDotNet.Packets.IpV4
         Udp = 17
     }
 
-    public class IpV4Address
-    {
-        private readonly IPAddress address;
-
-        public IpV4Address(IPAddress address)
-        {
-            this.address = address;
-        }
-
-        public override String ToString()
-        {
-            return address.ToString();
-        }
-    }
-
     public class IpV4Datagram : IpDatagram
     {
         public IpV4Datagram(PacketDotNet.IPv4Packet packet) : base(packet)
         {
         }
 
-        public IpV4Address Source
+        public IPAddress Source
         {
-            get { return new IpV4Address(packet.SourceAddress); }
+            get { return packet.SourceAddress; }
         }
 
-        public IpV4Address Destination
+        public IPAddress Destination
         {
-            get { return new IpV4Address(packet.DestinationAddress); }
+            get { return packet.DestinationAddress; }
         }
 
         public IpV4Protocol Protocol
@@ -172,35 +157,20 @@ namespace PcapDotNet.Packets.IpV4
 
 namespace PcapDotNet.Packets.IpV6
 {
-    public class IpV6Address
-    {
-        private readonly IPAddress address;
-
-        public IpV6Address(IPAddress address)
-        {
-            this.address = address;
-        }
-
-        public override String ToString()
-        {
-            return address.ToString();
-        }
-    }
-
     public class IpV6Datagram : IpDatagram
     {
         public IpV6Datagram(PacketDotNet.IPv6Packet packet) : base(packet)
         {
         }
 
-        public IpV6Address Source
+        public IPAddress Source
         {
-            get { return new IpV6Address(packet.SourceAddress); }
+            get { return packet.SourceAddress; }
         }
 
-        public IpV6Address CurrentDestination
+        public IPAddress CurrentDestination
         {
-            get { return new IpV6Address(packet.DestinationAddress); }
+            get { return packet.DestinationAddress; }
         }
 
         public IpV4Protocol NextHeader
