@@ -31,6 +31,11 @@ namespace PcapDotNet.Packets
             this.packet = packet;
         }
 
+        public IPAddress Source
+        {
+            get { return packet.SourceAddress; }
+        }
+
         public Transport.TcpDatagram Tcp
         {
             get
@@ -138,11 +143,6 @@ namespace PcapDotNet.Packets.IpV4
         {
         }
 
-        public IPAddress Source
-        {
-            get { return packet.SourceAddress; }
-        }
-
         public IPAddress Destination
         {
             get { return packet.DestinationAddress; }
@@ -161,11 +161,6 @@ namespace PcapDotNet.Packets.IpV6
     {
         public IpV6Datagram(PacketDotNet.IPv6Packet packet) : base(packet)
         {
-        }
-
-        public IPAddress Source
-        {
-            get { return packet.SourceAddress; }
         }
 
         public IPAddress CurrentDestination
